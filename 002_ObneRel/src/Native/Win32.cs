@@ -363,3 +363,160 @@ internal sealed class LowLevelMouseHook : IDisposable
         if (_hook != IntPtr.Zero) { UnhookWindowsHookEx(_hook); _hook = IntPtr.Zero; }
     }
 }
+
+/// <summary>The user32/gdi32/dwmapi/shell32 calls the windows need, and small helpers over them.</summary>
+public static class Win32
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct POINT { public int X, Y; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct RECT
+    {
+        public int Left, Top, Right, Bottom;
+        public readonly int Width => Right - Left;
+        public readonly int Height => Bottom - Top;
+    }
+
+    /// <summary>One display: bounds and work area in physical pixels.</summary>
+    public sealed record Monitor(nint Handle, string Device, RECT Bounds, RECT Work, bool Primary);
+
+    public const int WM_HOTKEY = 0x0312, WM_GETMINMAXINFO = 0x0024;
+    public const uint MOD_NOREPEAT = 0x4000;
+    public const int WS_EX_TOOLWINDOW = 0x80, WS_EX_APPWINDOW = 0x40000;
+    public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
+    public const int RGN_DIFF = 4;
+    public static readonly nint HWND_TOP = 0;
+    public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10, SWP_SHOWWINDOW = 0x40;
+
+    private const int GWL_EXSTYLE = -20, WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 2;
+    private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, MONITORINFOF_PRIMARY = 1;
+    private const uint MONITOR_DEFAULTTONULL = 0, MONITOR_DEFAULTTONEAREST = 2;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct MONITORINFOEX
+    {
+        public int cbSize;
+        public RECT rcMonitor, rcWork;
+        public int dwFlags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MINMAXINFO { public POINT ptReserved, ptMaxSize, ptMaxPosition, ptMinTrackSize, ptMaxTrackSize; }
+
+    private delegate bool MonitorEnumProc(nint monitor, nint hdc, ref RECT rect, nint data);
+
+    [DllImport("user32.dll")] public static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint vk);
+    [DllImport("user32.dll")] public static extern bool UnregisterHotKey(nint hwnd, int id);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] public static extern uint RegisterWindowMessage(string name);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] public static extern nint GetModuleHandle(string? name);
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] public static extern int SetCurrentProcessExplicitAppUserModelID(string id);
+    [DllImport("dwmapi.dll")] public static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
+    [DllImport("user32.dll")] public static extern bool SetForegroundWindow(nint hwnd);
+    [DllImport("user32.dll")] public static extern bool IsWindowVisible(nint hwnd);
+    [DllImport("user32.dll")] public static extern bool ShowWindow(nint hwnd, int cmd);
+    [DllImport("user32.dll")] public static extern nint GetParent(nint hwnd);
+    [DllImport("user32.dll")] public static extern nint GetWindow(nint hwnd, uint cmd);
+    [DllImport("user32.dll")] public static extern bool GetWindowRect(nint hwnd, out RECT rect);
+    [DllImport("user32.dll")] public static extern bool ClientToScreen(nint hwnd, ref POINT point);
+    [DllImport("user32.dll")] public static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
+    [DllImport("user32.dll")] public static extern int SetWindowRgn(nint hwnd, nint rgn, bool redraw);
+    [DllImport("gdi32.dll")] public static extern nint CreateRectRgn(int left, int top, int right, int bottom);
+    [DllImport("gdi32.dll")] public static extern int CombineRgn(nint dest, nint a, nint b, int mode);
+    [DllImport("gdi32.dll")] public static extern bool DeleteObject(nint obj);
+    [DllImport("user32.dll")] public static extern bool GetCursorPos(out POINT point);
+
+    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")] private static extern int GetWindowLong(nint hwnd, int index);
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongW")] private static extern int SetWindowLong(nint hwnd, int index, int value);
+    [DllImport("user32.dll")] private static extern bool ReleaseCapture();
+    [DllImport("user32.dll")] private static extern nint SendMessage(nint hwnd, int msg, nint w, nint l);
+    [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnumProc proc, nint data);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(nint monitor, ref MONITORINFOEX info);
+    [DllImport("user32.dll")] private static extern nint MonitorFromPoint(POINT point, uint flags);
+    [DllImport("user32.dll")] private static extern nint MonitorFromWindow(nint hwnd, uint flags);
+    [DllImport("user32.dll")] private static extern nint GetForegroundWindow();
+    [DllImport("user32.dll")] private static extern nint GetDesktopWindow();
+    [DllImport("user32.dll")] private static extern nint GetShellWindow();
+
+    /// <summary>Adds and removes extended window style bits.</summary>
+    public static void SetExStyle(nint hwnd, int add, int remove)
+    {
+        if (hwnd == 0) return;
+        SetWindowLong(hwnd, GWL_EXSTYLE, (GetWindowLong(hwnd, GWL_EXSTYLE) | add) & ~remove);
+    }
+
+    public static void DarkTitle(nint hwnd, bool on)
+    {
+        int v = on ? 1 : 0;
+        DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref v, sizeof(int));
+    }
+
+    /// <summary>Starts a system move of a frameless window, as if its caption were dragged.</summary>
+    public static void DragWindow(nint hwnd)
+    {
+        ReleaseCapture();
+        SendMessage(hwnd, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+    }
+
+    /// <summary>Starts a system resize from an edge: left, right, top, bottom, topleft, topright, bottomleft, bottomright.</summary>
+    public static void ResizeWindow(nint hwnd, string edge)
+    {
+        int hit = edge switch
+        {
+            "left" => 10, "right" => 11, "top" => 12, "topleft" => 13, "topright" => 14,
+            "bottom" => 15, "bottomleft" => 16, "bottomright" => 17, _ => 0,
+        };
+        if (hit == 0) return;
+        ReleaseCapture();
+        SendMessage(hwnd, WM_NCLBUTTONDOWN, hit, 0);
+    }
+
+    /// <summary>WM_GETMINMAXINFO: a frameless window maximizes onto the work area, not over the taskbar.</summary>
+    public static void FitMaximizedToWorkArea(nint hwnd, nint lParam)
+    {
+        var mon = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
+        var info = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
+        if (mon == 0 || !GetMonitorInfo(mon, ref info)) return;
+        var mmi = Marshal.PtrToStructure<MINMAXINFO>(lParam);
+        // The position is relative to the monitor, the size is the work area's.
+        mmi.ptMaxPosition = new POINT { X = info.rcWork.Left - info.rcMonitor.Left, Y = info.rcWork.Top - info.rcMonitor.Top };
+        mmi.ptMaxSize = new POINT { X = info.rcWork.Width, Y = info.rcWork.Height };
+        Marshal.StructureToPtr(mmi, lParam, false);
+    }
+
+    public static List<Monitor> Monitors()
+    {
+        var list = new List<Monitor>();
+        EnumDisplayMonitors(0, 0, (nint m, nint _, ref RECT _, nint _) =>
+        {
+            if (Describe(m) is { } mon) list.Add(mon);
+            return true;
+        }, 0);
+        return list;
+    }
+
+    /// <summary>The monitor that holds the physical-pixel point, or null when none does.</summary>
+    public static Monitor? MonitorAt(int x, int y) => Describe(MonitorFromPoint(new POINT { X = x, Y = y }, MONITOR_DEFAULTTONULL));
+
+    private static Monitor? Describe(nint m)
+    {
+        var info = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
+        if (m == 0 || !GetMonitorInfo(m, ref info)) return null;
+        return new Monitor(m, info.szDevice, info.rcMonitor, info.rcWork, (info.dwFlags & MONITORINFOF_PRIMARY) != 0);
+    }
+
+    /// <summary>True when the foreground window covers its whole monitor (a game or a video in full
+    /// screen); the desktop and the shell do not count.</summary>
+    public static bool IsFullscreenAppActive(out nint monitor)
+    {
+        monitor = 0;
+        var fg = GetForegroundWindow();
+        if (fg == 0 || fg == GetDesktopWindow() || fg == GetShellWindow() || !GetWindowRect(fg, out var r)) return false;
+        var mon = Describe(MonitorFromWindow(fg, MONITOR_DEFAULTTONEAREST));
+        if (mon is null) return false;
+        monitor = mon.Handle;
+        var b = mon.Bounds;
+        return r.Left <= b.Left && r.Top <= b.Top && r.Right >= b.Right && r.Bottom >= b.Bottom;
+    }
+}

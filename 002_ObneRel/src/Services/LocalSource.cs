@@ -64,7 +64,7 @@ public sealed class LocalSource(AppHost app)
     {
         if (_q.IsEmpty)
         {
-            var all = _app.Library.Query(null, "added", "desc", 0, 500).rows;
+            var all = _app.Library.Query(null, "added", "desc", 0, 500).Rows;
             _q.Load(all.Select(t => t.Id), 0, shuffle: true);
             LoadCurrent(play, 0);
         }
@@ -85,10 +85,10 @@ public sealed class LocalSource(AppHost app)
             _app.Library.RemovePaths([_current.Path]);
             // Drop the missing track from the queue as well as from the library; otherwise the
             // same dead entry would come up again on the next pass.
-            _q.RemoveAt(_q.View().current);
+            _q.RemoveAt(_q.View().Pos);
             // Recurse into the next entry. Each missing file shortens the queue by one, so this
             // always stops, with at most one call per dead entry.
-            if (!_q.IsEmpty && _q.View().current >= 0) { LoadCurrent(play, 0); return; }
+            if (!_q.IsEmpty && _q.View().Pos >= 0) { LoadCurrent(play, 0); return; }
             _current = null;
         }
         if (_current is null)
@@ -131,7 +131,7 @@ public sealed class LocalSource(AppHost app)
 
     /// <summary>Команды, которые player.js шлёт про АКТИВНУЮ вкладку. Spotify
     /// принимает их ради remote; локальный источник — свой, со своим весом.</summary>
-    public void Command(string c, System.Text.Json.Nodes.JsonNode? a)
+    public void Command(string c, System.Text.Json.Nodes.JsonNode? a = null)
     {
         switch (c)
         {
@@ -171,7 +171,7 @@ public sealed class LocalSource(AppHost app)
                 Persist(); break;
             case "shuffle":
                 // Включение шаффла собирает ПОРЯДОК заново; текущая дорожка сохраняется.
-                _q.SetShuffle(!_q.Shuffle, reshuffle: true);
+                _q.SetShuffle(!_q.Shuffle, keepCurrent: true);
                 _app.Player.RefreshLocalFlags();
                 RefreshNext();
                 _app.Player.OnLocalQueue(); Persist(); break;
@@ -203,7 +203,7 @@ public sealed class LocalSource(AppHost app)
         // queued are excluded so nothing is repeated.
         if (n is null && _app.Settings.Current.Sound.EndlessQueue && _current is not null)
         {
-            var have = new HashSet<long>(_q.View().ids);
+            var have = new HashSet<long>(_q.View().Ids);
             var more = _app.Library.Similar(_current, 25, have);
             if (more.Count > 0)
             {
@@ -244,7 +244,7 @@ public sealed class LocalSource(AppHost app)
             case "advanced":
                 // The engine has already started the preloaded track itself, so the queue is only
                 // moved along and nothing is reloaded; calling LoadCurrent here would restart it.
-                _q.Next(user: false);
+                _q.Next(userAction: false);
                 _current = _q.Current is { } id ? _app.Library.Get(id) : null;
                 _app.Player.OnLocalTrack(_current is null ? null : ToInfo(_current));
                 _app.Player.OnLocalQueue(); RefreshNext(); Persist();
@@ -291,7 +291,7 @@ public sealed class LocalSource(AppHost app)
                 var ri = a?.GetValue<int>() ?? -1;
                 // The current index is read before the removal, because RemoveAt shifts the
                 // indices.
-                var cur = _q.View().current;
+                var cur = _q.View().Pos;
                 _q.RemoveAt(ri);
                 // Removing the playing track loads whatever takes its place, and keeps the playing
                 // or paused state it had.
@@ -304,7 +304,7 @@ public sealed class LocalSource(AppHost app)
             case "clearQueue": _q.ClearUpcoming(); RefreshNext(); break;
             case "saveQueue":
                 var name = "Очередь " + DateTime.Now.ToString("d MMM HH:mm", System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
-                _app.Library.CreatePlaylist(name, _q.View().ids);
+                _app.Library.CreatePlaylist(name, _q.View().Ids);
                 _app.Toast("Сохранено как плейлист «" + name + "»");
                 // The return skips the shared queue refresh and save at the end of the method.
                 return;                                                 // плейлист сам обновится
@@ -375,10 +375,10 @@ public sealed class LocalSource(AppHost app)
         // The playlist is looked up once, by name, and then cached. If it is renamed it is only
         // found again after a restart, when a new one is created.
         if (_likedId > 0) return;
-        var existing = _app.Library.Playlists().FirstOrDefault(p => p.name == LikedPlaylist);
+        var existing = _app.Library.Playlists().FirstOrDefault(p => p.Name == LikedPlaylist);
         // The default tuple from FirstOrDefault has id 0, which means not found, so the playlist
         // is created.
-        _likedId = existing.id > 0 ? existing.id : _app.Library.CreatePlaylist(LikedPlaylist, []);
+        _likedId = existing.Id > 0 ? existing.Id : _app.Library.CreatePlaylist(LikedPlaylist, []);
         _liked = _app.Library.PlaylistTracks(_likedId).ToHashSet();
     }
 

@@ -70,7 +70,7 @@ public sealed class PlaybackCoordinator
     }
 
     /// <summary>Control the active transport. Volume is limited by the listening cap.</summary>
-    public void Command(string c, JsonNode? a)
+    public void Command(string c, JsonNode? a = null)
     {
         switch (c)
         {

@@ -85,7 +85,7 @@ public sealed class PodcastService
         // Stale means not updated for six hours (21,600,000 ms). A null updated_at counts as 0, so
         // it is always stale.
         var stale = Db.Query("SELECT id FROM podcasts WHERE COALESCE(updated_at,0) < ?",
-            r => r.L(0), Database.Now() - 6 * 3600 * 1000L);
+            r => r.GetLong(0), Database.Now() - 6 * 3600 * 1000L);
         // Feeds are fetched one after another, not in parallel.
         foreach (var id in stale) await RefreshAsync(id);
     }
@@ -95,7 +95,7 @@ public sealed class PodcastService
         // Files are deleted before the row, because the query needs the episode rows. A file that
         // cannot be deleted is skipped.
         foreach (var f in Db.Query<string?>("SELECT file FROM episodes WHERE podcast_id=? AND file IS NOT NULL",
-                     r => r.S(0), id))
+                     r => r.GetString(0), id))
             try { File.Delete(f!); } catch { }
         Db.Execute("DELETE FROM podcasts WHERE id=?", id);
         // Rescan so the library drops the deleted files.
@@ -106,14 +106,14 @@ public sealed class PodcastService
     {
         var arr = new JsonArray();
         var pods = Db.Query("SELECT id,url,title,author,cover FROM podcasts ORDER BY title COLLATE NOCASE",
-            r => (Id: r.L(0), Url: r.S(1), Title: r.S(2), Author: r.S(3), Cover: r.SN(4)));
+            r => (Id: r.GetLong(0), Url: r.GetString(1), Title: r.GetString(2), Author: r.GetString(3), Cover: r.GetNullableString(4)));
         foreach (var (pid, url, title, author, cover) in pods)
         {
             var eps = new JsonArray();
             // Only the 30 newest episodes per podcast are listed.
             foreach (var (id, t, u, pub, dur, file) in Db.Query("""
                 SELECT id,title,url,published_at,dur,file FROM episodes WHERE podcast_id=? ORDER BY published_at DESC LIMIT 30
-                """, r => (Id: r.L(0), T: r.S(1), U: r.SN(2), Pub: r.Null(3) ? 0 : r.L(3), Dur: r.D(4), File: r.SN(5)), pid))
+                """, r => (Id: r.GetLong(0), T: r.GetString(1), U: r.GetNullableString(2), Pub: r.Null(3) ? 0 : r.GetLong(3), Dur: r.GetDouble(4), File: r.GetNullableString(5)), pid))
             {
                 // Looks up the in-progress download so the list can show a fraction. progress
                 // stays null when the total is unknown (0).
@@ -135,7 +135,7 @@ public sealed class PodcastService
     public void Download(long episodeId, bool playWhenReady = false)
     {
         var e = Db.Query("SELECT e.id,e.title,e.url,p.title FROM episodes e JOIN podcasts p ON p.id=e.podcast_id WHERE e.id=?",
-            r => (Id: r.L(0), T: r.S(1), U: r.SN(2), P: r.S(3)), episodeId).FirstOrDefault();
+            r => (Id: r.GetLong(0), T: r.GetString(1), U: r.GetNullableString(2), P: r.GetString(3)), episodeId).FirstOrDefault();
         // An unknown id gives a default tuple with U null, so it lands here too.
         if (e.U is null) { _app.Toast("Автор не выложил этот выпуск для скачивания"); return; }
         var ext = Path.GetExtension(new Uri(e.U).AbsolutePath);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using Windows.Media;
 using Windows.Media.Playback;

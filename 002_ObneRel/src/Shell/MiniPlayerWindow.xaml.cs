@@ -172,6 +172,15 @@ namespace ObneRel.Shell
             Remember();
         }
 
+        /// <summary>The nearest element of type T at or above d in the visual tree (content
+        /// elements such as a Run walk up their logical parent).</summary>
+        static T? FindParent<T>(DependencyObject d) where T : DependencyObject
+        {
+            for (DependencyObject? p = d; p != null; p = p is Visual ? VisualTreeHelper.GetParent(p) : LogicalTreeHelper.GetParent(p))
+                if (p is T found) return found;
+            return null;
+        }
+
         (Win32.Monitor mon, double scale) CurrentMonitor()
         {
             var src = PresentationSource.FromVisual(this);

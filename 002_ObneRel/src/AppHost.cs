@@ -1,0 +1,313 @@
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Interop;
+using ObneRel.Core;
+using ObneRel.Core.Model;
+using ObneRel.Core.Storage;
+using ObneRel.Native;
+using ObneRel.Services;
+using ObneRel.Shell;
+using ObneRel.Web;
+
+namespace ObneRel;
+
+/// <summary>
+/// The one place that creates the app's parts and joins them: player events to the windows,
+/// tray, hotkeys and media keys to the player, settings to the parts they configure, and the
+/// page's messages to the members that serve them.
+/// </summary>
+public sealed class AppHost
+{
+    public SettingsStore Settings { get; }
+    public SessionStore Session { get; }
+    public HttpClient Http { get; }
+    public Database Database { get; }
+    public LibraryRepo Library { get; }
+    public HistoryRepo History { get; }
+    public MainWindow Main { get; }
+    public UiController Ui { get; }
+    public YtmController Ytm { get; }
+    public NetworkMonitor Net { get; }
+    public Modes Modes { get; }
+    public PlaybackCoordinator Player { get; }
+    public LocalSource Local { get; }
+    public Integrations Integrations { get; }
+    public SleepTimer Sleep { get; }
+    public DownloadManager Downloads { get; }
+    public LibraryScanner Scanner { get; }
+    public PodcastService Podcasts { get; }
+    public UpdateService Updates { get; }
+    public OverlayWindow Overlay { get; }
+    public MiniPlayerWindow Mini { get; }
+    public TrayFlyout Flyout { get; }
+    public TrayIcon? Tray { get; private set; }
+    public HotkeyManager? Hotkeys { get; private set; }
+    public SmtcController? Smtc { get; private set; }
+    public ResourceMonitor? Resources { get; private set; }
+
+    private string _mode;
+    private bool? _playing;
+    private bool _quitting;
+
+    public AppHost()
+    {
+        Settings = new SettingsStore();
+        Session = new SessionStore();
+        Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        Http.DefaultRequestHeaders.UserAgent.ParseAdd($"OBNEREL/{UpdateService.Current.ToString(3)}");
+        Database = new Database(AppPaths.Database);
+        Library = new LibraryRepo(Database);
+        History = new HistoryRepo(Database);
+
+        Main = new MainWindow();
+        Main.ApplyBounds(Session.State.Window);
+        Ui = new UiController(Main.UiView);
+        Ytm = new YtmController(this, Main.YtmView);
+        // The player's save timer asks the network state, so the monitor comes first.
+        Net = new NetworkMonitor(Http);
+        Modes = new Modes(this);
+        Player = new PlaybackCoordinator(this);
+        Local = new LocalSource(this);
+        Integrations = new Integrations(this);
+        // Subscribes to Player.TrackChanged.
+        Sleep = new SleepTimer(this);
+        Downloads = new DownloadManager(this);
+        Scanner = new LibraryScanner(this);
+        // Subscribes to the download events.
+        Podcasts = new PodcastService(this);
+        Updates = new UpdateService(this);
+        Overlay = new OverlayWindow(this);
+        Mini = new MiniPlayerWindow(this);
+        Flyout = new TrayFlyout(this);
+        _mode = Settings.Current.Modes.Active;
+
+        JoinPlayer();
+        JoinWindows();
+        Settings.Changed += OnSettingChanged;
+        Net.Changed += () =>
+        {
+            Player.CheckOfflineStall();
+            PostNet();
+        };
+        Ui.Channel.Message += OnPage;
+        Ui.Crashed += () =>
+        {
+            Log.Error("ui: the browser process is gone", null);
+            Tray?.ShowBalloon("OBNEREL", "Окно плеера перестало отвечать — перезапустите программу.");
+        };
+    }
+
+    public async Task StartAsync(string[] args)
+    {
+        // The views need the window's handle even when it starts hidden in the tray.
+        new WindowInteropHelper(Main).EnsureHandle();
+        if (!args.Contains("--tray")) Main.Show();
+
+        Tray = new TrayIcon(ExtractIcon(0, Environment.ProcessPath ?? "", 0), "OBNEREL");
+        Tray.LeftClick += ShowMain;
+        Tray.DoubleClick += ShowMain;
+        Tray.BalloonClicked += ShowMain;
+        Tray.RightClick += (x, y) => Flyout.ShowAt(x, y);
+        Tray.MiddleClick += () => Player.Command("toggle");
+        Tray.Wheel += d => Player.Command("volBy", JsonValue.Create(d * 5));
+
+        Hotkeys = new HotkeyManager(OnHotkey);
+        Hotkeys.Apply(Settings.Current.Hotkeys);
+        Smtc = new SmtcController(b => Player.Command(b), s => Player.Command("seek", JsonValue.Create(s)));
+        Resources = new ResourceMonitor();
+        Overlay.ApplySettings();
+        Mini.ApplySettings(Settings.Current.Mini);
+
+        try
+        {
+            var env = await WebEnv.GetAsync();
+            await Ui.InitAsync(env);
+            await Ytm.InitAsync(env);
+        }
+        catch (Exception e)
+        {
+            Log.Error("webview2", e);
+            MessageBox.Show("Не удалось запустить компонент Microsoft Edge WebView2. Переустановите OBNEREL.", "OBNEREL",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            Quit();
+            return;
+        }
+
+        Player.Prime(Session.State);
+        Local.Restore(Session.State.Local, Session.State.Repeat, Session.State.Shuffle, Session.State.Source == "local");
+        Scanner.Start();
+        _ = Podcasts.RefreshAllAsync();
+        Downloads.Start();
+        TrayRefresh();
+    }
+
+    // ------------------------------------------------------------------ joins
+
+    private void JoinPlayer()
+    {
+        Player.TrackChanged += s =>
+        {
+            var t = s.Track;
+            Main.SetTitle(t is null ? "OBNEREL" : $"{t.Title} — {t.Artist} · OBNEREL");
+            Overlay.OnTrackChanged();
+        };
+        Player.StatusChanged += s =>
+        {
+            if (_playing != s.Playing)
+            {
+                _playing = s.Playing;
+                Main.SetPlaying(s.Playing);
+                Integrations.UpdateDiscord(s);
+            }
+            if (s.Track is null) Main.SetTaskbarProgress(null);
+            Smtc?.Update(s);
+            Mini.Update(s);
+            Overlay.Update(s);
+            TrayRefresh();
+        };
+        Player.PositionChanged += (pos, dur) =>
+        {
+            Main.SetTaskbarProgress(dur > 0 ? pos / dur : null);
+            Smtc?.Position(Player.Snap);
+            Mini.Position(pos, dur);
+            Overlay.Position(pos, dur);
+        };
+        Player.Bands += b =>
+        {
+            Mini.Bands(b);
+            Overlay.Bands(b);
+            if (Main.IsVisible) Ui.Post(new { type = "vis", b });
+        };
+    }
+
+    private void JoinWindows()
+    {
+        // The window's close button hides to the tray; the tray's «Выход» and --quit quit.
+        Main.CloseRequested += () => Main.Hide();
+        Main.ThumbButton += a => Player.Command(a);
+        Main.IsVisibleChanged += (_, _) => UpdateVisualizer();
+        Main.StateChanged += (_, _) => UpdateVisualizer();
+        Mini.IsVisibleChanged += (_, _) => UpdateVisualizer();
+        // After ShowFor has marked the overlay shown, not during its Show().
+        Overlay.IsVisibleChanged += (_, _) => Main.Dispatcher.InvokeAsync(UpdateVisualizer);
+    }
+
+    private void OnHotkey(string action)
+    {
+        switch (action)
+        {
+            case "volUp": Player.Command("volBy", JsonValue.Create(5)); break;
+            case "volDown": Player.Command("volBy", JsonValue.Create(-5)); break;
+            case "mini": ToggleMini(); break;
+            case "overlay": Overlay.Toggle(); break;
+            case "overlayControl": Overlay.ToggleControl(); break;
+            case "show": ShowMain(); break;
+            default: Player.Command(action); break;        // toggle, next, prev, like
+        }
+    }
+
+    private void OnSettingChanged(string key)
+    {
+        if (key.StartsWith("overlay.")) Overlay.ApplySettings();
+        else if (key.StartsWith("mini.")) Mini.ApplySettings(Settings.Current.Mini);
+        else if (key.StartsWith("hotkeys")) Hotkeys?.Apply(Settings.Current.Hotkeys);
+        else if (key == "modes.active")
+        {
+            var previous = _mode;
+            _mode = Settings.Current.Modes.Active;
+            Modes.Apply(previous);
+        }
+        else if (key.StartsWith("integrations.")) Integrations.UpdateDiscord(Player.Snap);
+    }
+
+    // ------------------------------------------------------------------ page messages
+
+    private void OnPage(JsonObject m, string t)
+    {
+        switch (t)
+        {
+            case "local.evt": Local.OnEvent(m); return;
+            case "ready":
+                Player.PushAll();
+                // A reloaded page has an empty engine: load the local track again where it was.
+                if (Player.Active == "local") Local.Reattach(Player.Snap.Playing);
+                UpdateVisualizer();
+                PostNet();
+                return;
+            case "cmd": Player.Command(Json.Str(m, "c") ?? "", m["a"]); return;
+        }
+        if (t.StartsWith("Q."))
+        {
+            var name = t[2..];
+            if (name == "playAt" && Player.Active == "ytm") Player.Command("playQueue", m["a"]);
+            else Local.QueueCommand(name, m["a"]);
+        }
+    }
+
+    private void PostNet() => Ui.Post(new { type = "net", online = Net.Online, offlineOnly = Settings.Current.Net.OfflineOnly });
+
+    // ------------------------------------------------------------------ app-wide actions
+
+    public void ShowMain() => Main.ShowAndActivate();
+
+    public void HideMini()
+    {
+        Mini.Hide();
+        UpdateVisualizer();
+    }
+
+    public void ToggleMini()
+    {
+        if (Mini.IsVisible) { HideMini(); return; }
+        Mini.ApplySettings(Settings.Current.Mini);
+        Mini.Show();
+        Mini.Update(Player.Snap);
+        UpdateVisualizer();
+    }
+
+    /// <summary>A short message on the page; a tray balloon while the window is hidden, unless a quiet mode is on.</summary>
+    public void Toast(string text)
+    {
+        Ui.Post(new { type = "toast", text });
+        if (!Main.IsVisible && !Modes.Quiet) Tray?.ShowBalloon("OBNEREL", text);
+    }
+
+    /// <summary>Spectrum bands only from the active engine, and only while something draws them.</summary>
+    public void UpdateVisualizer()
+    {
+        var on = (Main.IsVisible && Main.WindowState != WindowState.Minimized) || Mini.IsVisible || Overlay.NeedsSpectrum;
+        Ytm.Channel.Cmd("vis", on && Player.Active == "ytm");
+        Ui.Channel.Cmd("vis", on && Player.Active == "local");
+    }
+
+    public void TrayRefresh()
+    {
+        var t = Player.Snap.Track;
+        Tray?.SetTip(t is null ? "OBNEREL" : $"{t.Title} — {t.Artist}");
+        if (Flyout.IsVisible) Flyout.Refresh();
+    }
+
+    public void Quit()
+    {
+        if (_quitting) return;
+        _quitting = true;
+        Session.State.Window = Main.CurrentBounds();
+        Player.Shutdown();
+        Downloads.Dispose();
+        Hotkeys?.Dispose();
+        Tray?.Dispose();
+        Smtc?.Dispose();
+        Resources?.Dispose();
+        Net.Dispose();
+        Integrations.Dispose();
+        Main.AllowClose = true;
+        foreach (Window w in Application.Current.Windows) w.Close();
+        Database.Dispose();
+        Application.Current.Shutdown();
+    }
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint ExtractIcon(nint instance, string file, int index);
+}
