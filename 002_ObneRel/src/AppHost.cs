@@ -49,6 +49,7 @@ public sealed class AppHost
 
     private string _mode;
     private bool? _playing;
+    private bool _hotkeysSuspended;
     private bool _quitting;
 
     public AppHost()
@@ -92,6 +93,12 @@ public sealed class AppHost
             PostNet();
         };
         Ui.Channel.Message += OnPage;
+        // Downloads move on from the worker thread; the page's lists follow on the UI thread.
+        Downloads.Changed += () => Main.Dispatcher.InvokeAsync(() =>
+        {
+            PostDownloads();
+            PostPodcasts();
+        });
         Ui.Crashed += () =>
         {
             Log.Error("ui: the browser process is gone", null);
@@ -210,9 +217,15 @@ public sealed class AppHost
 
     private void OnSettingChanged(string key)
     {
+        PostSettings();
+        if (key == "net.offlineOnly") PostNet();
         if (key.StartsWith("overlay.")) Overlay.ApplySettings();
         else if (key.StartsWith("mini.")) Mini.ApplySettings(Settings.Current.Mini);
-        else if (key.StartsWith("hotkeys")) Hotkeys?.Apply(Settings.Current.Hotkeys);
+        else if (key.StartsWith("hotkeys"))
+        {
+            Hotkeys?.Apply(Settings.Current.Hotkeys);
+            PostHotkeys();
+        }
         else if (key == "modes.active")
         {
             var previous = _mode;
@@ -226,27 +239,166 @@ public sealed class AppHost
 
     private void OnPage(JsonObject m, string t)
     {
+        if (t.StartsWith("Q."))
+        {
+            var name = t[2..];
+            if (name == "playAt" && Player.Active == "ytm") Player.Command("playQueue", m["a"]);
+            else Local.QueueCommand(name, m["a"]);
+            // A saved queue and a like both land in a playlist.
+            if (name is "saveQueue" or "action") PostPlaylists();
+            return;
+        }
+        var id = (long)(Json.Num(m, "id") ?? 0);
         switch (t)
         {
-            case "local.evt": Local.OnEvent(m); return;
+            case "local.evt": Local.OnEvent(m); break;
             case "ready":
                 Player.PushAll();
                 // A reloaded page has an empty engine: load the local track again where it was.
                 if (Player.Active == "local") Local.Reattach(Player.Snap.Playing);
                 UpdateVisualizer();
                 PostNet();
-                return;
-            case "cmd": Player.Command(Json.Str(m, "c") ?? "", m["a"]); return;
-        }
-        if (t.StartsWith("Q."))
-        {
-            var name = t[2..];
-            if (name == "playAt" && Player.Active == "ytm") Player.Command("playQueue", m["a"]);
-            else Local.QueueCommand(name, m["a"]);
+                PostSettings();
+                PostHotkeys();
+                PostFolders();
+                PostPlaylists();
+                break;
+            case "cmd": Player.Command(Json.Str(m, "c") ?? "", m["a"]); break;
+
+            case "lib.query":
+                var offset = (int)(Json.Num(m, "offset") ?? 0);
+                var (total, rows) = Library.Query(Json.Str(m, "q"), Json.Str(m, "sort") ?? "artist", Json.Str(m, "dir") ?? "asc",
+                    offset, (int)(Json.Num(m, "limit") ?? 100));
+                Ui.Post(new { type = "library", total, offset, rows });
+                break;
+            case "lib.folders": PostFolders(); break;
+            case "lib.addFolder":
+                var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Папка с музыкой" };
+                if (dialog.ShowDialog(Main) != true) break;
+                Library.AddFolder(dialog.FolderName);
+                PostFolders();
+                Scanner.Start();
+                break;
+            case "lib.removeFolder":
+                Library.RemoveFolder(Json.Str(m, "path") ?? "");
+                PostFolders();
+                Scanner.Start();
+                break;
+            case "lib.playlists": PostPlaylists(); break;
+            case "lib.playPlaylist": Local.PlayIds(Library.PlaylistTracks(id)); break;
+
+            case "pod.list": PostPodcasts(); break;
+            case "pod.add": _ = AddPodcastAsync(Json.Str(m, "url") ?? ""); break;
+            case "pod.remove": Podcasts.Remove(id); PostPodcasts(); break;
+            case "pod.refresh": _ = RefreshPodcastsAsync(); break;
+            case "pod.download": Podcasts.Download(id); break;
+            case "pod.play": Podcasts.Play(id); break;
+
+            case "dl.list": PostDownloads(); break;
+            case "dl.remove": Downloads.Remove(id); break;
+
+            case "hist.list": Ui.Post(new { type = "history", items = History.List(Json.Str(m, "q"), 200) }); break;
+            case "hist.stats":
+                var period = Json.Str(m, "period") ?? "week";
+                Ui.Post(new { type = "stats", period, stats = History.Stats(period) });
+                break;
+            case "hist.clear":
+                History.Clear();
+                Ui.Post(new { type = "history", items = Array.Empty<object>() });
+                break;
+
+            case "set": Settings.Set(Json.Str(m, "key") ?? "", m["value"]); break;
+            case "lastfm.secret":
+                SecretStore.Set("lastfm-secret", Json.Str(m, "value") ?? "");
+                Ui.Post(new { type = "lastfm", text = "Секрет Last.fm сохранён." });
+                break;
+            case "lastfm.connect": _ = ConnectLastFmAsync(); break;
+            case "lastfm.disconnect":
+                Integrations.DisconnectLastFm();
+                Ui.Post(new { type = "lastfm", text = "Last.fm отключён." });
+                break;
+
+            case "sleep":
+                switch (Json.Str(m, "kind"))
+                {
+                    case "min": Sleep.Start((int)(Json.Num(m, "minutes") ?? 30)); break;
+                    case "track": Sleep.StartTrack(); break;
+                    case "album": Sleep.StartAlbum(); break;
+                    default: Sleep.Cancel(); break;
+                }
+                break;
+            case "update.check": _ = CheckUpdatesAsync(); break;
+            case "res.sample": _ = SampleResourcesAsync(); break;
+            case "signin": _ = Ytm.SignInAsync(); break;
+
+            case "overlay.toggle": Overlay.Toggle(); break;
+            case "overlay.control": Overlay.ToggleControl(); break;
+            case "overlay.preview": Overlay.Preview(); break;
+            case "mini.toggle": ToggleMini(); break;
+            case "hotkeys.suspend":
+                _hotkeysSuspended = Json.Bool(m, "on") == true;
+                Hotkeys?.Suspend(_hotkeysSuspended);
+                PostHotkeys();
+                break;
+
+            case "win.drag": Main.BeginDrag(); break;
+            case "win.resize": Main.BeginResize(Json.Str(m, "edge") ?? ""); break;
+            case "win.min": Main.WindowState = WindowState.Minimized; break;
+            case "win.max": Main.ToggleMaximize(); break;
+            case "win.close": Main.Close(); break;
+            case "ytm.place": Main.PlaceYtm(ToRect(m), Json.Bool(m, "visible") == true); break;
+            case "ytm.holes": Main.SetYtmHoles(((m["rects"] as JsonArray) ?? []).Select(ToRect)); break;
+            case "ytm.snapshot": _ = SnapshotYtmAsync(); break;
         }
     }
 
+    private static Rect ToRect(JsonNode? r) =>
+        new(Json.Num(r, "x") ?? 0, Json.Num(r, "y") ?? 0, Math.Max(0, Json.Num(r, "w") ?? 0), Math.Max(0, Json.Num(r, "h") ?? 0));
+
+    private async Task AddPodcastAsync(string url)
+    {
+        try
+        {
+            await Podcasts.AddAsync(url);
+            Toast("Подкаст добавлен");
+        }
+        catch (Exception e)
+        {
+            Log.Warn("podcast add: " + e.Message);
+            Toast("Не удалось добавить подкаст по этой ссылке");
+        }
+        PostPodcasts();
+    }
+
+    private async Task RefreshPodcastsAsync()
+    {
+        await Podcasts.RefreshAllAsync();
+        PostPodcasts();
+    }
+
+    private async Task ConnectLastFmAsync() => Ui.Post(new { type = "lastfm", text = await Integrations.ConnectLastFmAsync() });
+
+    private async Task CheckUpdatesAsync() => Ui.Post(new { type = "update", text = await Updates.CheckAsync(true) });
+
+    private async Task SampleResourcesAsync()
+    {
+        if (Resources is null || await Resources.SampleAsync() is not { } s) return;
+        Ui.Post(new
+        {
+            type = "resources", totalMb = s.TotalMb, totalCpu = s.TotalCpu,
+            parts = s.Parts.Select(p => new { name = p.Name, label = ResourceMonitor.PartLabel(p.Name), memoryMb = p.MemoryMb, cpu = p.Cpu }),
+        });
+    }
+
+    private async Task SnapshotYtmAsync() => Ui.Post(new { type = "ytmSnapshot", data = await Main.SnapshotYtm() });
+
     private void PostNet() => Ui.Post(new { type = "net", online = Net.Online, offlineOnly = Settings.Current.Net.OfflineOnly });
+    private void PostSettings() => Ui.Post(new { type = "settings", settings = Settings.Current });
+    private void PostHotkeys() => Ui.Post(new { type = "hotkeys", status = Hotkeys?.Status, suspended = _hotkeysSuspended });
+    private void PostFolders() => Ui.Post(new { type = "folders", items = Library.Folders().Select(f => new { id = f.Id, path = f.Path }) });
+    private void PostPlaylists() => Ui.Post(new { type = "playlists", items = Library.Playlists().Select(p => new { id = p.Id, name = p.Name, count = p.Count }) });
+    private void PostPodcasts() => Ui.Post(new { type = "podcasts", items = Podcasts.List() });
+    private void PostDownloads() => Ui.Post(new { type = "downloads", items = Downloads.Items() });
 
     // ------------------------------------------------------------------ app-wide actions
 
