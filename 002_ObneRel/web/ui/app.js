@@ -334,8 +334,10 @@
 
   // Only the bare strip drags; tabs and buttons keep their clicks.
   var isStrip = (e) => e.target.classList.contains("drag") || e.target.id === "titlebar";
-  $("titlebar").addEventListener("mousedown", (e) => { if (e.button === 0 && isStrip(e)) post({ t: "win.drag" }); });
-  $("titlebar").addEventListener("dblclick", (e) => { if (isStrip(e)) post({ t: "win.max" }); });
+  // The host's drag runs a modal move loop that swallows the dblclick, so the second press decides.
+  $("titlebar").addEventListener("mousedown", (e) => {
+    if (e.button === 0 && isStrip(e)) post({ t: e.detail === 2 ? "win.max" : "win.drag" });
+  });
   // Thin resize zones on every edge and corner.
   ["top", "bottom", "left", "right", "topleft", "topright", "bottomleft", "bottomright"].forEach((edge) => {
     document.body.appendChild(h("div", { class: "edge", "data-edge": edge, onmousedown: (e) => {
