@@ -3,13 +3,14 @@ using System.Net.Http;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ObneRel.Core;
+using ObneRel.Web;
 
 namespace ObneRel.Shell;
 
 /// <summary>Cover art for the native windows (mini player, overlay, tray flyout).</summary>
 public static class CoverLoader
 {
-    private const string CoversHost = "https://covers.obnerel.local/";
+    private const string CoversHost = $"https://{WebEnv.CoversHost}/";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     private static readonly Brush[] Placeholders = new[] { "#3A2F1C", "#1F3340", "#3B2330", "#23382B", "#2E2A45", "#403222" }
