@@ -49,7 +49,6 @@ public sealed class AppHost
 
     private string _mode;
     private bool? _playing;
-    private bool _hotkeysSuspended;
     private bool _quitting;
 
     public AppHost()
@@ -336,8 +335,7 @@ public sealed class AppHost
             case "overlay.preview": Overlay.Preview(); break;
             case "mini.toggle": ToggleMini(); break;
             case "hotkeys.suspend":
-                _hotkeysSuspended = Json.Bool(m, "on") == true;
-                Hotkeys?.Suspend(_hotkeysSuspended);
+                Hotkeys?.Suspend(Json.Bool(m, "on") == true);
                 PostHotkeys();
                 break;
 
@@ -394,7 +392,7 @@ public sealed class AppHost
 
     private void PostNet() => Ui.Post(new { type = "net", online = Net.Online, offlineOnly = Settings.Current.Net.OfflineOnly });
     private void PostSettings() => Ui.Post(new { type = "settings", settings = Settings.Current });
-    private void PostHotkeys() => Ui.Post(new { type = "hotkeys", status = Hotkeys?.Status, suspended = _hotkeysSuspended });
+    private void PostHotkeys() => Ui.Post(new { type = "hotkeys", status = Hotkeys?.Status, suspended = Hotkeys?.Suspended == true });
     private void PostFolders() => Ui.Post(new { type = "folders", items = Library.Folders().Select(f => new { id = f.Id, path = f.Path }) });
     private void PostPlaylists() => Ui.Post(new { type = "playlists", items = Library.Playlists().Select(p => new { id = p.Id, name = p.Name, count = p.Count }) });
     private void PostPodcasts() => Ui.Post(new { type = "podcasts", items = Podcasts.List() });
@@ -404,11 +402,7 @@ public sealed class AppHost
 
     public void ShowMain() => Main.ShowAndActivate();
 
-    public void HideMini()
-    {
-        Mini.Hide();
-        UpdateVisualizer();
-    }
+    public void HideMini() => Mini.Hide();
 
     public void ToggleMini()
     {
@@ -416,7 +410,6 @@ public sealed class AppHost
         Mini.ApplySettings(Settings.Current.Mini);
         Mini.Show();
         Mini.Update(Player.Snap);
-        UpdateVisualizer();
     }
 
     /// <summary>A short message on the page; a tray balloon while the window is hidden, unless a quiet mode is on.</summary>

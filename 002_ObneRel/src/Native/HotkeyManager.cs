@@ -15,6 +15,7 @@ public sealed class HotkeyManager : IDisposable
     /// </summary>
     private int _nextId = 0x5100;
     private bool _suspended;
+    public bool Suspended => _suspended;
 
     public Dictionary<string, string> Status { get; } = [];   // действие → "ok" | "taken" | "dup" | "none"
 

@@ -45,13 +45,12 @@ public sealed class DownloadManager : IDisposable
         _ = Task.Run(WorkAsync);
     }
 
-    public long Enqueue(string kind, long refId, string url, string file, string title, string sub)
+    public void Enqueue(string kind, long refId, string url, string file, string title, string sub)
     {
-        var id = Db.Insert("INSERT INTO downloads(kind,ref_id,url,file,title,sub,state,created_at) VALUES(?,?,?,?,?,?,'queued',?)",
+        Db.Execute("INSERT INTO downloads(kind,ref_id,url,file,title,sub,state,created_at) VALUES(?,?,?,?,?,?,'queued',?)",
             kind, refId, url, file, title, sub, Database.Now());
         _wake.Release();
         Changed?.Invoke();
-        return id;
     }
 
     public List<DownloadItem> Items()
