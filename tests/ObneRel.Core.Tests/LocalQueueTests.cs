@@ -38,6 +38,16 @@ public class LocalQueueTests
         Assert.Equal([10, 20, 30, 40], q.View().Ids);
     }
 
+    [Fact]
+    public void ShuffledLoadWithNoStartKeepsEveryTrack()
+    {
+        var q = new LocalQueue(seed: 7);
+        q.Load([10, 20, 30, 40, 50], -1, shuffle: true);
+        var (ids, pos) = q.View();
+        Assert.Equal(0, pos);
+        Assert.Equal(new long[] { 10, 20, 30, 40, 50 }, ids.Order());
+    }
+
     [Theory]
     [InlineData("NONE", false, null)]
     [InlineData("NONE", true, null)]

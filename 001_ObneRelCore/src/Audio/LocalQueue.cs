@@ -46,7 +46,8 @@ public sealed class LocalQueue(int? seed = null)
         var cur = _pos is >= 0 && _pos < _order.Count ? _order[_pos] : -1;
         if (on)
         {
-            var rest = Enumerable.Range(0, _items.Count).Where(i => i != cur)
+            // With nothing kept first, the current index shuffles with the rest.
+            var rest = Enumerable.Range(0, _items.Count).Where(i => i != cur || !keepCurrent)
                 .OrderBy(_ => _rng.Next()).ToList();
             // The current track moves to the front, so position 0 keeps playing it.
             _order = cur >= 0 && keepCurrent ? new List<int> { cur }.Concat(rest).ToList() : rest;
