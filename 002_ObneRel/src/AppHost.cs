@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -50,6 +51,8 @@ public sealed class AppHost
     private string _mode;
     private bool? _playing;
     private bool _quitting;
+    /// <summary>Started by the update with --restarted: its notes wait for the page.</summary>
+    private bool _restarted;
 
     public AppHost()
     {
@@ -110,6 +113,18 @@ public sealed class AppHost
         // The views need the window's handle even when it starts hidden in the tray.
         new WindowInteropHelper(Main).EnsureHandle();
         if (!args.Contains("--tray")) Main.Show();
+        else
+        {
+            // WPF attaches the window's content only on its first Show, and the views build their
+            // native windows from it: show once without activating, hide before they start.
+            Main.ShowActivated = false;
+            Main.Show();
+            Main.Hide();
+            Main.ShowActivated = true;
+        }
+        // The YouTube Music view lives in its own window, so the page's holes reach it.
+        Main.UsePopupHost();
+        _restarted = args.Contains("--restarted");
 
         Tray = new TrayIcon(ExtractIcon(0, Environment.ProcessPath ?? "", 0), "OBNEREL");
         Tray.LeftClick += ShowMain;
@@ -217,7 +232,12 @@ public sealed class AppHost
     private void OnSettingChanged(string key)
     {
         PostSettings();
-        if (key == "net.offlineOnly") PostNet();
+        if (key == "net.offlineOnly")
+        {
+            PostNet();
+            // Turned on: leave the web source now, not at the next stall.
+            if (Settings.Current.Net.OfflineOnly) Player.CheckOfflineStall(force: true);
+        }
         if (key.StartsWith("overlay.")) Overlay.ApplySettings();
         else if (key.StartsWith("mini.")) Mini.ApplySettings(Settings.Current.Mini);
         else if (key.StartsWith("hotkeys"))
@@ -253,6 +273,8 @@ public sealed class AppHost
             case "local.evt": Local.OnEvent(m); break;
             case "ready":
                 Player.PushAll();
+                // The engine starts at 100: it takes the saved volume, under the mode's cap, first.
+                Ui.Channel.Cmd("vol", Math.Min(Session.State.Volume, Modes.VolumeCap));
                 // A reloaded page has an empty engine: load the local track again where it was.
                 if (Player.Active == "local") Local.Reattach(Player.Snap.Playing);
                 UpdateVisualizer();
@@ -261,6 +283,7 @@ public sealed class AppHost
                 PostHotkeys();
                 PostFolders();
                 PostPlaylists();
+                if (_restarted) ShowUpdateNotes();
                 break;
             case "cmd": Player.Command(Json.Str(m, "c") ?? "", m["a"]); break;
 
@@ -272,11 +295,15 @@ public sealed class AppHost
                 break;
             case "lib.folders": PostFolders(); break;
             case "lib.addFolder":
-                var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Папка с музыкой" };
-                if (dialog.ShowDialog(Main) != true) break;
-                Library.AddFolder(dialog.FolderName);
-                PostFolders();
-                Scanner.Start();
+                // Not inside WebView2's message handler: it allows no nested message loop there.
+                Main.Dispatcher.InvokeAsync(() =>
+                {
+                    var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Папка с музыкой" };
+                    if (dialog.ShowDialog(Main) != true) return;
+                    Library.AddFolder(dialog.FolderName);
+                    PostFolders();
+                    Scanner.Start();
+                });
                 break;
             case "lib.removeFolder":
                 Library.RemoveFolder(Json.Str(m, "path") ?? "");
@@ -368,10 +395,22 @@ public sealed class AppHost
         PostPodcasts();
     }
 
+    /// <summary>«Обновить» fetches every feed, also those the start has just fetched.</summary>
     private async Task RefreshPodcastsAsync()
     {
-        await Podcasts.RefreshAllAsync();
+        foreach (var p in Podcasts.List()) await Podcasts.RefreshAsync((long)p!["id"]!);
         PostPodcasts();
+    }
+
+    /// <summary>The notes that UpdateService.TryApplyPending left for this process, once.</summary>
+    private void ShowUpdateNotes()
+    {
+        _restarted = false;
+        var file = Path.Combine(AppPaths.Updates, "notes.txt");
+        if (!File.Exists(file)) return;
+        var notes = File.ReadAllText(file).Trim();
+        File.Delete(file);
+        if (notes.Length > 0) Toast(notes);
     }
 
     private async Task ConnectLastFmAsync() => Ui.Post(new { type = "lastfm", text = await Integrations.ConnectLastFmAsync() });

@@ -246,6 +246,9 @@ public sealed class LocalSource(AppHost app)
                 // moved along and nothing is reloaded; calling LoadCurrent here would restart it.
                 _q.Next(userAction: false);
                 _current = _q.Current is { } id ? _app.Library.Get(id) : null;
+                // Its own gain, as LoadCurrent sends, so the previous track's correction never
+                // carries over.
+                _app.Ui.Channel.Cmd("audio", new { gain = _current?.Gain ?? 0d });
                 _app.Player.OnLocalTrack(_current is null ? null : ToInfo(_current));
                 _app.Player.OnLocalQueue(); RefreshNext(); Persist();
                 break;

@@ -347,7 +347,7 @@ public partial class OverlayWindow : Window
     private void OnVolume(object s, RoutedPropertyChangedEventArgs<double> e)
     {
         if (_updatingVolume) return;
-        _app.Player.Command("vol", JsonValue.Create((int)e.NewValue));
+        _app.Player.Command("vol", JsonValue.Create(e.NewValue));
         Restart(10);
     }
 
