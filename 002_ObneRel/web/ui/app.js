@@ -517,7 +517,7 @@
   $("p-skipad").onclick = () => cmd("skipAd");
 
   var seek = $("p-seek");
-  seek.addEventListener("input", () => { seeking = true; $("p-pos").textContent = fmtTime(seek.value); });
+  seek.addEventListener("input", () => { seeking = true; $("p-pos").textContent = fmtTime(Number(seek.value)); });
   seek.addEventListener("change", () => { seeking = false; cmd("seek", Number(seek.value)); });
 
   var volEl = $("p-vol"), volSent = 0;
@@ -754,7 +754,10 @@
     b.onclick = () => { hist.period = b.dataset.period; markPeriod(); post({ t: "hist.stats", period: hist.period }); };
   });
   $("hist-clear").onclick = () => {
-    if (typeof window.confirm === "function" && window.confirm("Очистить всю историю прослушивания?")) post({ t: "hist.clear" });
+    if (typeof window.confirm !== "function" || !window.confirm("Очистить всю историю прослушивания?")) return;
+    post({ t: "hist.clear" });
+    // The stats cards and top lists follow the cleared history.
+    post({ t: "hist.stats", period: hist.period });
   };
 
   function markPeriod() {

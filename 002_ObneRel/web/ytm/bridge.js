@@ -435,6 +435,7 @@
     vis: function (a) { return setVis(!!a); },
     next: function () { return press('next'); },
     prev: function () { return press('prev'); },
+    shuffle: function () { return press('shuffle'); },
     like: async function () {
       var r = q('likeRenderer');
       press('like', r || undefined);

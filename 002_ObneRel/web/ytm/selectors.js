@@ -35,6 +35,7 @@
     prev: [BAR + '.previous-button', BAR + 'tp-yt-paper-icon-button.previous-button', '.previous-button'],
     // Repeat: the mode is read from the bar's repeat-mode attribute, else from the button's label.
     repeat: [BAR + 'tp-yt-paper-icon-button.repeat', BAR + '.repeat', BAR + '[aria-label*="epeat"]', '.repeat'],
+    shuffle: [BAR + 'tp-yt-paper-icon-button.shuffle', BAR + '.shuffle', BAR + '[aria-label*="huffle"]', '.shuffle'],
     volumeSlider: [BAR + '#volume-slider', '#volume-slider'],
 
     // Up next. Rows under #counterpart-renderer are the hidden song/video twins of a row.
