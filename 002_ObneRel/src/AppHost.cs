@@ -398,7 +398,7 @@ public sealed class AppHost
     /// <summary>«Обновить» fetches every feed, also those the start has just fetched.</summary>
     private async Task RefreshPodcastsAsync()
     {
-        foreach (var p in Podcasts.List()) await Podcasts.RefreshAsync((long)p!["id"]!);
+        await Podcasts.RefreshAllAsync(force: true);
         PostPodcasts();
     }
 

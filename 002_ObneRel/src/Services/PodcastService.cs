@@ -80,12 +80,12 @@ public sealed class PodcastService
         catch (Exception ex) { Log.Warn("podcast refresh: " + ex.Message); }
     }
 
-    public async Task RefreshAllAsync()
+    public async Task RefreshAllAsync(bool force = false)
     {
         // Stale means not updated for six hours (21,600,000 ms). A null updated_at counts as 0, so
-        // it is always stale.
+        // it is always stale; force counts every feed as stale.
         var stale = Db.Query("SELECT id FROM podcasts WHERE COALESCE(updated_at,0) < ?",
-            r => r.GetLong(0), Database.Now() - 6 * 3600 * 1000L);
+            r => r.GetLong(0), force ? long.MaxValue : Database.Now() - 6 * 3600 * 1000L);
         // Feeds are fetched one after another, not in parallel.
         foreach (var id in stale) await RefreshAsync(id);
     }
