@@ -32,11 +32,15 @@ public class DatabaseTests
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!, "library.db.corrupt-*"));
     }
 
-    [Fact]
-    public void CorruptFileWithoutBackupStartsEmpty()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CorruptFileWithoutGoodBackupStartsEmpty(bool badBackup)
     {
         var path = TestRoot.NewDbPath();
         File.WriteAllText(path, new string('x', 8192));
+        // A backup that is itself corrupt is dropped, not reopened.
+        if (badBackup) File.WriteAllText(path + ".bak", new string('x', 8192));
 
         using var db = new Database(path);
         Assert.Null(db.Get("k"));

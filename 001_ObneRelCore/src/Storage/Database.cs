@@ -25,17 +25,18 @@ public sealed class Database : IDisposable
     /// or start empty and keep the corrupt file as a side copy.
     static SqliteDb OpenChecked(string path)
     {
+        SqliteDb? db = null;
         try
         {
-            var db = new SqliteDb(path);
+            db = new SqliteDb(path);
             var ok = db.Scalar<string>("PRAGMA quick_check");
             if (ok == "ok") return db;
             db.Dispose();
             Log.Warn($"db: integrity check failed: {ok}");
         }
-        catch (SqliteException e) { Log.Warn($"db: open failed: {e.Message}"); }
+        catch (SqliteException e) { db?.Dispose(); Log.Warn($"db: open failed: {e.Message}"); }
         // Reached when the open threw or quick_check returned anything but "ok"; the broken handle
-        // is already disposed on the check path.
+        // is disposed on both paths, so the file can be moved aside.
         return Recover(path);
     }
 
@@ -52,12 +53,13 @@ public sealed class Database : IDisposable
         var bak = path + ".bak";
         if (File.Exists(bak))
         {
+            SqliteDb? db = null;
             try
             {
-                // The backup must pass the same quick_check. If it fails, the copy is deleted so
-                // the fallback opens a fresh file rather than the bad backup.
+                // The backup must pass the same quick_check. If it fails or throws, the copy is
+                // deleted so the fallback opens a fresh file rather than the bad backup.
                 File.Copy(bak, path, true);
-                var db = new SqliteDb(path);
+                db = new SqliteDb(path);
                 if (db.Scalar<string>("PRAGMA quick_check") == "ok")
                 {
                     Log.Warn("db: restored from backup");
@@ -66,7 +68,12 @@ public sealed class Database : IDisposable
                 db.Dispose();
                 File.Delete(path);
             }
-            catch (Exception e) { Log.Error("db: backup restore failed", e); }
+            catch (Exception e)
+            {
+                db?.Dispose();
+                Log.Error("db: backup restore failed", e);
+                try { File.Delete(path); } catch { }
+            }
         }
         Log.Warn("db: starting with an empty database");
         // Last resort: an empty file; Migrate then creates the tables.
