@@ -235,11 +235,12 @@ public static class Installer
         }
 
         progress.Report((80, "Удаляем файлы программы…"));
-        // The running exe is locked, so cmd waits 2 s for this process to exit and then deletes
-        // the folder.
+        // The running exe is locked, so cmd is started only as this process exits, however long
+        // the done screen stays open; it waits 2 s for the exit to finish and then deletes the
+        // folder.
         if (RunningFromInstallDir) // свой exe нужно унести после выхода — отложенным cmd.
         {
-            Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak > nul & rmdir /s /q \"" + InstallDir + "\"")
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak > nul & rmdir /s /q \"" + InstallDir + "\"")
             {
                 CreateNoWindow = true,
                 UseShellExecute = false

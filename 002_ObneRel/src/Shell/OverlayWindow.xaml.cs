@@ -80,7 +80,7 @@ public partial class OverlayWindow : Window
             if (!_control && !_pinned) { FadeOut(); return; }
             // Control mode left to sit still: drop out of it (the overlay stays
             // visible, just back to passive).
-            if (_control && !IsMouseOver && !Search.IsKeyboardFocusWithin) ExitControl();
+            if (_control && !IsMouseOver && !Search.IsKeyboardFocusWithin) ExitControl(fadeOut: false);
         };
 
         SourceInitialized += (_, _) =>
@@ -178,13 +178,13 @@ public partial class OverlayWindow : Window
 
     public void Preview() => ShowFor(4);
 
-    private void ExitControl()
+    private void ExitControl(bool fadeOut = true)
     {
         _control = false;
         Controls.Visibility = Visibility.Collapsed;
         Search.Text = "";
         ApplyClickThrough();
-        FadeOut();
+        if (fadeOut) FadeOut();
     }
 
     private void ShowFor(int seconds)

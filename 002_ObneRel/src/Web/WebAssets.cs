@@ -70,7 +70,9 @@ public static class WebAssets
             {
                 // An existing folder without the marker is a leftover from an interrupted unpack
                 // and is replaced.
-                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                // A folder with the marker is a twin's finished copy: it is kept, and the move
+                // below fails into the catch.
+                if (Directory.Exists(dir) && !File.Exists(done)) Directory.Delete(dir, true);
                 Directory.Move(tmp, dir);
             }
             catch
