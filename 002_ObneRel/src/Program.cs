@@ -126,7 +126,10 @@ public sealed class SingleInstance : IDisposable
                 // Args are joined with '\n' by the sender, so an argument that contains a newline
                 // is split into several here.
                 var args = Encoding.UTF8.GetString(ms.ToArray()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-                Activated?.Invoke(args);
+                // A launch that arrives before the app has subscribed waits for it instead of
+                // being dropped.
+                while (Activated is null) await Task.Delay(100, _cts.Token);
+                Activated.Invoke(args);
             }
             catch (OperationCanceledException) { return; }
             catch (Exception e) { Log.Warn("single instance: " + e.Message); await Task.Delay(500); }

@@ -87,9 +87,9 @@ public sealed class NetworkMonitor : IDisposable
             using var resp = await _http.GetAsync(
                 "https://www.gstatic.com/generate_204",
                 HttpCompletionOption.ResponseHeadersRead, cts.Token);
-            // A 200 is accepted as well as 204. Any other code, a redirect included, counts as
-            // offline.
-            var ok = resp.StatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.NoContent;
+            // Only 204 counts. Any other code, a portal's 200 page or a redirect included, counts
+            // as offline.
+            var ok = resp.StatusCode == System.Net.HttpStatusCode.NoContent;
             Set(ok, Metered, Wifi);
             return ok;
         }

@@ -79,8 +79,8 @@ public sealed class SleepTimer
 
     private void Tick()
     {
-        // таймер «до конца трека» следит за текущим треком
-        if (_kind == "track" && _app.Player.Snap is { Playing: true } p && p.Dur > 0)
+        // таймер «до конца трека» следит за текущим треком; на паузе позиция стоит, и конец сдвигается
+        if (_kind == "track" && _app.Player.Snap is { } p && p.Dur > 0)
             _endsAt = DateTime.UtcNow.AddSeconds(Math.Max(0, p.Dur - p.Pos) / Math.Max(0.5, p.Rate));
 
         var left = (_endsAt - DateTime.UtcNow).TotalSeconds;

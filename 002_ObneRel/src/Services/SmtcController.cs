@@ -82,7 +82,10 @@ public sealed class SmtcController : IDisposable
                     du.MusicProperties.AlbumTitle = t.Album;
                     // The key is already stored before this await, so a second Update arriving
                     // during the await will not rebuild the same track again.
-                    du.Thumbnail = await Thumbnail(t.Cover);
+                    var thumb = await Thumbnail(t.Cover);
+                    // A newer track took over during the await; its own call fills the display.
+                    if (key != _trackKey) return;
+                    du.Thumbnail = thumb;
                 }
                 du.Update();
             }

@@ -77,10 +77,15 @@ public sealed class UiController
     {
         var core = Core; if (core == null) return;
         // Folders that do not exist are skipped. A host that is mapped again is pointed at the new
-        // folder.
+        // folder, and its old folder no longer names it.
         foreach (var (h, p) in roots)
             if (Directory.Exists(p))
-                try { core.SetVirtualHostNameToFolderMapping(h, p, CoreWebView2HostResourceAccessKind.Allow); _hostByRoot[Path.TrimEndingDirectorySeparator(Path.GetFullPath(p))] = h; }
+                try
+                {
+                    core.SetVirtualHostNameToFolderMapping(h, p, CoreWebView2HostResourceAccessKind.Allow);
+                    foreach (var stale in _hostByRoot.Where(kv => kv.Value == h).Select(kv => kv.Key).ToList()) _hostByRoot.Remove(stale);
+                    _hostByRoot[Path.TrimEndingDirectorySeparator(Path.GetFullPath(p))] = h;
+                }
                 catch (Exception e) { Log.Warn("map folder: " + e.Message); }
     }
 
