@@ -11,7 +11,6 @@ window.AudioEngine = window.AudioEngine || (function () {
     var sources = new Map();        // element -> MediaElementAudioSourceNode
     var elements = new Set();       // every attached element, with or without Web Audio
     var sinkId = "";
-    var fadeValue = 1;
 
     // Built on first use; without Web Audio every stage is a quiet no-op.
     function ensure() {
@@ -50,7 +49,6 @@ window.AudioEngine = window.AudioEngine || (function () {
     function fade(to, ms) {
       to = Math.max(0, Math.min(1, Number(to) || 0));
       ms = Math.max(0, Number(ms) || 0);
-      fadeValue = to;
       if (!ensure()) return Promise.resolve(to);
       var g = fadeGain.gain, now = ctx.currentTime;
       try {
@@ -137,10 +135,7 @@ window.AudioEngine = window.AudioEngine || (function () {
 
     return {
       attach: attach, fade: fade, setGainDb: setGainDb, bands: bands,
-      setSink: setSink, onDeviceChange: onDeviceChange, resume: resume,
-      get context() { return ctx; },
-      get fadeLevel() { return fadeValue; },
-      get sink() { return sinkId; }
+      setSink: setSink, onDeviceChange: onDeviceChange, resume: resume
     };
   }
 

@@ -916,14 +916,13 @@
 
   function renderResources(m) {
     var list = clear($("res-list"));
-    (m.parts || []).forEach((p) => {
-      list.appendChild(h("div", { class: "kv-row" }, h("span", { text: p.label || p.name }),
-        h("span", { class: "mono", text: (Number(p.memoryMb) || 0).toFixed(0) + " МБ" }),
-        h("span", { class: "mono", text: (Number(p.cpu) || 0).toFixed(1) + "%" })));
-    });
-    list.appendChild(h("div", { class: "kv-row total" }, h("span", { text: "Всего" }),
-      h("span", { class: "mono", text: (Number(m.totalMb) || 0).toFixed(0) + " МБ" }),
-      h("span", { class: "mono", text: (Number(m.totalCpu) || 0).toFixed(1) + "%" })));
+    function row(cls, name, mb, cpu) {
+      list.appendChild(h("div", { class: cls }, h("span", { text: name }),
+        h("span", { class: "mono", text: (Number(mb) || 0).toFixed(0) + " МБ" }),
+        h("span", { class: "mono", text: (Number(cpu) || 0).toFixed(1) + "%" })));
+    }
+    (m.parts || []).forEach((p) => row("kv-row", p.label || p.name, p.memoryMb, p.cpu));
+    row("kv-row total", "Всего", m.totalMb, m.totalCpu);
   }
 
   // ---- network badge
@@ -940,7 +939,7 @@
 
   function onLibChanged() {
     lib.dirty = true;
-    if (view === "downloads") { libQuery(0); post({ t: "lib.folders" }); post({ t: "lib.playlists" }); }
+    if (view === "downloads") onOpen(view);
   }
 
   var HANDLERS = {

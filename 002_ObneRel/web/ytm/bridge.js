@@ -1,13 +1,12 @@
 // Bridge between the music.youtube.com page and the host.
-// Reports track / status / pos / queue / vis and carries out {t:"ytm.cmd"} commands
-// (see notes/protocol.md). Runs at document creation, so everything waits for the DOM.
+// Reports track / status / pos / queue / vis (PlaybackCoordinator.OnYtm reads them) and carries
+// out {t:"ytm.cmd"} commands. Runs at document creation, so everything waits for the DOM.
 (function () {
   'use strict';
   if (window.top !== window || location.hostname !== 'music.youtube.com') return;
   if (window.__ROG_BRIDGE) return;           // one bridge per document
   window.__ROG_BRIDGE = true;
 
-  var CFG = window.__ROG_CFG || {};
   var SEL = window.__ROG_SEL || {};
   var TICK_MS = 500;
   var MODES = ['NONE', 'ALL', 'ONE'];

@@ -54,7 +54,6 @@
              'button.ytp-ad-skip-button-container', '.videoAdUiSkipButton'],
 
     // "Video paused. Continue watching?" / «Продолжить просмотр?»
-    stillThere: ['ytmusic-you-there-renderer'],
     stillThereYes: ['ytmusic-you-there-renderer .buttons button', 'ytmusic-you-there-renderer yt-button-renderer button',
                     'ytmusic-you-there-renderer #button', 'ytmusic-you-there-renderer tp-yt-paper-button',
                     'ytmusic-you-there-renderer [role="button"]'],
