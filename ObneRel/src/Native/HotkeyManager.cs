@@ -3,7 +3,7 @@ using ObneRel.Core.Text;
 
 namespace ObneRel.Native;
 
-/// <summary>§6.1 глобальные хоткеи: MOD_NOREPEAT, полный список действий, выключить всё. Конфликтующие
+/// <summary>Глобальные хоткеи: MOD_NOREPEAT, полный список действий, выключить всё. Конфликтующие
 /// комбинации собираем здесь же, чтобы в настройках показать «занято».</summary>
 public sealed class HotkeyManager : IDisposable
 {
@@ -61,7 +61,7 @@ public sealed class HotkeyManager : IDisposable
         }
     }
 
-    /// <summary>§6.1 «выключить все глобальные»: тумблер без потери назначений.</summary>
+    /// <summary>«выключить все глобальные»: тумблер без потери назначений.</summary>
     public void Suspend(bool on)
     {
         _suspended = on;

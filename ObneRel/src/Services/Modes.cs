@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace ObneRel.Services;
 
-/// <summary>§8 режимы «Игра/Работа/Ночь»: взаимоисключающие пресеты, жёсткие только в режимах.</summary>
+/// <summary>Режимы «Игра/Работа/Ночь»: взаимоисключающие пресеты, жёсткие только в режимах.</summary>
 public sealed class Modes(AppHost app)
 {
     public string Active => app.Settings.Current.Modes.Active;

@@ -5,7 +5,7 @@ using ObneRel.Core.Model;
 
 namespace ObneRel.Services;
 
-/// <summary>§3.3 таймер сна: фиксированный (фейд 1→0 за последние 30 c), до конца трека, до конца альбома.</summary>
+/// <summary>Таймер сна: фиксированный (фейд 1→0 за последние 30 c), до конца трека, до конца альбома.</summary>
 public sealed class SleepTimer
 {
     private readonly AppHost _app;

@@ -9,7 +9,7 @@ using ObneRel.Core.Model;
 
 namespace ObneRel.Services;
 
-/// <summary>§11 SMTC: иконка в Win-панели, OS-кнопки медиаключей, таймлайн. Нативного плеера нет,
+/// <summary>SMTC: иконка в Win-панели, OS-кнопки медиаключей, таймлайн. Нативного плеера нет,
 /// поэтому держим фейковый MediaPlayer без аудио-вывода и отдаём ему команды с наших кнопок.</summary>
 public sealed class SmtcController : IDisposable
 {

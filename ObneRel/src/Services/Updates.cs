@@ -9,7 +9,7 @@ using ObneRel.Core.Storage;
 
 namespace ObneRel.Services;
 
-/// <summary>§13.3: без автообновления. Кнопка «Проверить» качает под AppData/Updates, проверяет SHA256
+/// <summary>Без автообновления. Кнопка «Проверить» качает под AppData/Updates, проверяет SHA256
 /// и откладывает установку до следующего запуска.</summary>
 public sealed class UpdateService(AppHost app)
 {
@@ -91,7 +91,7 @@ public sealed class UpdateService(AppHost app)
     }
 }
 
-/// <summary>§10.1: ROG VOICE — внешнее приложение. Проверяем наличие по реестру и запущенным процессам.</summary>
+/// <summary>ROG VOICE — внешнее приложение. Проверяем наличие по реестру и запущенным процессам.</summary>
 public static class RogVoice
 {
     public static bool Installed()
