@@ -155,7 +155,7 @@ public sealed class TrayIcon : IDisposable
     public TrayIcon(IntPtr icon, string tip)
     {
         _icon = icon; _tip = tip;
-        var p = new HwndSourceParameters("ObneRelTray") { Width = 0, Height = 0, WindowStyle = 0, ExtendedWindowStyle = NIF_SHOWTIP };
+        var p = new HwndSourceParameters("ObneRelTray") { Width = 0, Height = 0, WindowStyle = 0, ExtendedWindowStyle = Win32.WS_EX_TOOLWINDOW };
         _wnd = new HwndSource(p);
         _wnd.AddHook(WndProc);
         _taskbarCreated = Win32.RegisterWindowMessage("TaskbarCreated");

@@ -6,6 +6,7 @@ using Windows.Storage;
 using Windows.Storage.Streams;
 using ObneRel.Core;
 using ObneRel.Core.Model;
+using ObneRel.Web;
 
 namespace ObneRel.Services;
 
@@ -119,7 +120,7 @@ public sealed class SmtcController : IDisposable
     private static async Task<RandomAccessStreamReference?> Thumbnail(string? cover)
     {
         if (string.IsNullOrEmpty(cover)) return null;
-        const string host = "https://covers.obnerel.local/";
+        const string host = $"https://{WebEnv.CoversHost}/";
         try
         {
             // Cover URLs on this host map to files under AppPaths.Covers. Any other URL is used

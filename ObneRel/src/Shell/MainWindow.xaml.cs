@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         // size; subtracting the YouTube Music rect leaves a hole the sibling view shows through.
         var full = Win32.CreateRectRgn(0, 0, 30000, 30000);
         var hole2 = Win32.CreateRectRgn(x1, y1, x2, y2);
-        Win32.CombineRgn(full, full, hole2, 4);   // RGN_DIFF
+        Win32.CombineRgn(full, full, hole2, Win32.RGN_DIFF);
         Win32.DeleteObject(hole2);
         // On success SetWindowRgn takes ownership of the region, so it is deleted here only when
         // the call fails.

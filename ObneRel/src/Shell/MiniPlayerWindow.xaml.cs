@@ -30,7 +30,7 @@ namespace ObneRel.Shell
             MouseLeftButtonDown += OnMouseDown;
             MouseEnter += (_, _) => { if (_fadeIdle) Opacity = 1; };
             MouseLeave += (_, _) => { if (_fadeIdle) Opacity = _baseOpacity; };
-            SourceInitialized += (_, _) => Win32.SetExStyle(new WindowInteropHelper(this).Handle, 0x80, 0x40000);
+            SourceInitialized += (_, _) => Win32.SetExStyle(new WindowInteropHelper(this).Handle, Win32.WS_EX_TOOLWINDOW, Win32.WS_EX_APPWINDOW);
             KeyDown += (_, e) =>
             {
                 if (e.Key == Key.Space) { _app.Player.Command("toggle"); e.Handled = true; }

@@ -46,7 +46,7 @@ public sealed class UiController
         {
             // Every page this view may show lives under the app host, so anything outside it is
             // cancelled here.
-            if (!e.Uri.StartsWith("https://app.obnerel.local/", StringComparison.OrdinalIgnoreCase))
+            if (!e.Uri.StartsWith($"https://{WebEnv.AppHost}/", StringComparison.OrdinalIgnoreCase))
             {
                 e.Cancel = true;
                 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var u)) YtmController.OpenExternal(u);
@@ -64,7 +64,7 @@ public sealed class UiController
         };
 
         // Older runtimes may lack this profile API, so a failure here is ignored.
-        try { await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, "https://app.obnerel.local", CoreWebView2PermissionState.Allow); }
+        try { await core.Profile.SetPermissionStateAsync(CoreWebView2PermissionKind.Microphone, $"https://{WebEnv.AppHost}", CoreWebView2PermissionState.Allow); }
         catch { }
 
         // The channel is attached before navigation so the first messages from the page are not
