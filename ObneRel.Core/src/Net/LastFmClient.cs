@@ -65,7 +65,7 @@ public sealed class LastFmClient
 	public async Task NowPlaying(string sk, string artist, string track, string? album, double dur)
 	{
 		var p = new Dictionary<string, string> { ["method"] = "track.updateNowPlaying", ["sk"] = sk, ["artist"] = artist, ["track"] = track };
-		if (!string.IsNullOrEmpty(album)) p["album"] = album!;
+		if (!string.IsNullOrEmpty(album)) p["album"] = album;
 		// Duration is sent as whole seconds, truncated, and left out when it is unknown or zero.
 		if (dur > 0) p["duration"] = ((int)dur).ToString();
 		(await Call(p, true)).Dispose();
@@ -76,7 +76,7 @@ public sealed class LastFmClient
 		// track.scrobble takes indexed parameters for batching; this sends a single entry at index
 		// 0, timestamped with the play's start time.
 		var p = new Dictionary<string, string> { ["method"] = "track.scrobble", ["sk"] = sk, ["artist[0]"] = artist, ["track[0]"] = track, ["timestamp[0]"] = startedAt.ToUnixTimeSeconds().ToString() };
-		if (!string.IsNullOrEmpty(album)) p["album[0]"] = album!;
+		if (!string.IsNullOrEmpty(album)) p["album[0]"] = album;
 		if (dur > 0) p["duration[0]"] = ((int)dur).ToString();
 		(await Call(p, true)).Dispose();
 	}

@@ -115,7 +115,7 @@ public sealed class LibraryRepo
     static string OrderBy(string sort, string dir)
     {
         var d = dir == "desc" ? "DESC" : "ASC";
-        var order = sort switch
+        return sort switch
         {
             "title" => $"title COLLATE NOCASE {d}",
             "album" => $"album COLLATE NOCASE {d}, disc_no, track_no",
@@ -123,7 +123,6 @@ public sealed class LibraryRepo
             "added" => $"added_at {d}",
             _ => $"artist COLLATE NOCASE {d}, album COLLATE NOCASE, disc_no, track_no, title COLLATE NOCASE",
         };
-        return order;
     }
 
     public (int Total, List<TrackRow> Rows) Query(string? q, string sort, string dir, int offset, int limit, string? kind = null)
@@ -133,7 +132,7 @@ public sealed class LibraryRepo
         if (!string.IsNullOrWhiteSpace(q))
         {
             // весь запрос — AND слов; LIKE по подстроке
-            var terms = SearchKey(q!).Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(6);
+            var terms = SearchKey(q).Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(6);
             foreach (var t in terms)
             {
                 where += " AND search LIKE ? ESCAPE '\\'";

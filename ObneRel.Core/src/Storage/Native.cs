@@ -7,7 +7,6 @@ namespace ObneRel.Core.Storage;
 internal static unsafe class Native
 {
     public const string Lib = "winsqlite3";
-    public static void Init() { }
 
     /// <summary>
     /// Passing -1 as the destructor tells SQLite to copy bound text or blobs, so managed buffers

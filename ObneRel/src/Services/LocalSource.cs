@@ -131,7 +131,7 @@ public sealed class LocalSource(AppHost app)
 
     /// <summary>Команды, которые player.js шлёт про АКТИВНУЮ вкладку. Spotify
     /// принимает их ради remote; локальный источник — свой, со своим весом.</summary>
-    public void Command(string c, System.Text.Json.Nodes.JsonNode? a = null)
+    public void Command(string c, JsonNode? a = null)
     {
         switch (c)
         {
@@ -227,12 +227,12 @@ public sealed class LocalSource(AppHost app)
 
     // ---------------------------------------------------- события движка
 
-    public void OnEvent(System.Text.Json.Nodes.JsonObject m)
+    public void OnEvent(JsonObject m)
     {
         switch (Str(m, "e"))
         {
             case "status":
-                if (m["s"] is System.Text.Json.Nodes.JsonObject s) _app.Player.OnLocalStatus(s);
+                if (m["s"] is JsonObject s) _app.Player.OnLocalStatus(s);
                 break;
             case "pos":
                 _app.Player.OnLocalPos(Num(m, "pos") ?? 0, Num(m, "dur") ?? 0,
@@ -263,7 +263,7 @@ public sealed class LocalSource(AppHost app)
                 break;
 
             case "vis":
-                if (m["b"] is System.Text.Json.Nodes.JsonArray b) _app.Player.OnLocalBands(b);
+                if (m["b"] is JsonArray b) _app.Player.OnLocalBands(b);
                 break;
 
             case "devicechange":
@@ -283,7 +283,7 @@ public sealed class LocalSource(AppHost app)
 
     // --------------------------------------------------- Q.* (UI очереди)
 
-    public void QueueCommand(string c, System.Text.Json.Nodes.JsonNode? a)
+    public void QueueCommand(string c, JsonNode? a)
     {
         switch (c)
         {

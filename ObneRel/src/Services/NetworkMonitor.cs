@@ -17,7 +17,7 @@ public sealed class NetworkMonitor : IDisposable
     public bool Online { get; private set; } = true;
     public bool Metered { get; private set; }
     public bool Wifi { get; private set; }
-    public event System.Action? Changed;
+    public event Action? Changed;
 
     public NetworkMonitor(HttpClient http)
     {

@@ -121,7 +121,7 @@ public sealed class PodcastService
                 eps.Add(new JsonObject
                 {
                     ["id"] = id, ["title"] = t, ["url"] = u, ["dur"] = dur,
-                    ["date"] = pub > 0 ? System.DateTimeOffset.FromUnixTimeMilliseconds(pub).ToLocalTime()
+                    ["date"] = pub > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(pub).ToLocalTime()
                         .ToString("d MMM yyyy", new System.Globalization.CultureInfo("ru-RU")) : "",
                     ["downloaded"] = file is not null && File.Exists(file),
                     ["progress"] = dl is { Total: > 0 } ? (double)dl.Done / dl.Total : null

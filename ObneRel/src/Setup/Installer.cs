@@ -84,7 +84,7 @@ public static class Installer
         }
         // Running copies are asked to quit first. Any copy still running after 6 s is killed, and
         // the pause of 300 ms gives the system time to release file locks.
-        SingleInstance.TrySend(new[] { "--quit" });
+        SingleInstance.TrySend("--quit");
         foreach (var p in others)
         {
             try

@@ -47,7 +47,7 @@ public static class CoverLoader
                 img.EndInit();
                 // Frozen, so the image made on a pool thread can be used on the UI thread.
                 img.Freeze();
-                return (BitmapSource)img;
+                return img;
             });
         }
         catch (Exception e)

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Shell;
 using ObneRel.Core;
 using ObneRel.Native;
-using WpfBrush = System.Windows.Media.Brush;
 
 namespace ObneRel.Shell;
 
@@ -274,7 +273,7 @@ public partial class MainWindow : Window
         nint u = UiView.Handle;
         // Sends the UI view to the bottom so the YouTube Music child stays above it where they
         // overlap.
-        if (u != 0) Win32.SetWindowPos(u, (nint)1, 0, 0, 0, 0,   // HWND_BOTTOM
+        if (u != 0) Win32.SetWindowPos(u, 1, 0, 0, 0, 0,   // HWND_BOTTOM
             Win32.SWP_NOMOVE | Win32.SWP_NOSIZE | Win32.SWP_NOACTIVATE);
     }
 
@@ -337,9 +336,9 @@ public partial class MainWindow : Window
     static readonly Geometry NextG = Geometry.Parse("M16 5h2v14h-2zM4 5v14l11-7z");
     static readonly Geometry PlayG = Geometry.Parse("M7 4l13 8-13 8z");
     static readonly Geometry PauseG = Geometry.Parse("M6 5h4v14H6zM14 5h4v14h-4z");
-    static System.Windows.Media.ImageSource ThumbIcon(Geometry g)
+    static ImageSource ThumbIcon(Geometry g)
     {
-        var img = new DrawingImage(new GeometryDrawing(System.Windows.Media.Brushes.White, null, g));
+        var img = new DrawingImage(new GeometryDrawing(Brushes.White, null, g));
         img.Freeze();
         return img;
     }

@@ -89,8 +89,7 @@ namespace ObneRel.Shell
             var t = s.Track;
             TitleS.Text = TitleQ.Text = t?.Title ?? "Ничего не играет";
             ArtistS.Text = ArtistQ.Text = t?.Artist ?? "OBNEREL";
-            var ico = (Geometry)Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
-            PlayS.Tag = PlayQ.Tag = ico;
+            PlayS.Tag = PlayQ.Tag = Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
             bool liked = s.Liked == "LIKE";
             foreach (var b in new[] { LikeS, LikeQ })
             {
@@ -107,16 +106,12 @@ namespace ObneRel.Shell
             if (key != _coverKey)
             {
                 _coverKey = key;
-                var ph = t?.Title + t?.Artist;
-                CoverS.Background = CoverQ.Background = CoverLoader.Placeholder(ph);
+                CoverS.Background = CoverQ.Background = CoverLoader.Placeholder(t?.Title + t?.Artist);
                 var img = await CoverLoader.LoadAsync(t?.Cover);
                 // The load is awaited, so a newer track may have replaced the cover meanwhile. The
                 // image is applied only if the key still matches.
                 if (img != null && key == _coverKey)
-                {
-                    var b = new ImageBrush(img) { Stretch = Stretch.UniformToFill };
-                    CoverS.Background = CoverQ.Background = (Brush)b;
-                }
+                    CoverS.Background = CoverQ.Background = new ImageBrush(img) { Stretch = Stretch.UniformToFill };
             }
         }
 

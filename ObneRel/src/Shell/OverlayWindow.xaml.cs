@@ -272,7 +272,7 @@ public partial class OverlayWindow : Window
         TitleText.Text = t?.Title ?? "Ничего не играет";
         ArtistText.Text = t?.Artist ?? "OBNEREL";
         Kicker.Text = s.Ad ? "Реклама" : (s.Playing ? "Сейчас играет" : "Пауза");
-        PlayBtn.Tag = (System.Windows.Media.Geometry)Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
+        PlayBtn.Tag = Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
 
         var liked = s.Liked == "LIKE";
         LikeBtn.Foreground = (System.Windows.Media.Brush)Application.Current.Resources[liked ? "Red" : "Text3"];

@@ -67,7 +67,7 @@ public partial class TrayFlyout : Window
         var s = _app.Player.Snap;
         TitleText.Text = s.Track?.Title ?? "Ничего не играет";
         ArtistText.Text = s.Track?.Artist ?? "OBNEREL";
-        PlayBtn.Tag = (Geometry)Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
+        PlayBtn.Tag = Application.Current.Resources[s.Playing ? "IcPause" : "IcPlay"];
         var liked = s.Liked == "LIKE";
         LikeBtn.Foreground = (Brush)Application.Current.Resources[liked ? "Red" : "Text3"];
         LikeBtn.BorderBrush = liked ? (Brush)Application.Current.Resources["Red"] : Brushes.Transparent;
@@ -99,12 +99,12 @@ public partial class TrayFlyout : Window
     {
         // The setting is flipped from the current value, then Refresh re-reads it so the label
         // shows what was stored.
-        _app.Settings.Set("overlay.enabled", JsonValue.Create(!_app.Settings.Current.Overlay.Enabled)!);
+        _app.Settings.Set("overlay.enabled", JsonValue.Create(!_app.Settings.Current.Overlay.Enabled));
         Refresh();
     }
     private void OnOffline(object s, RoutedEventArgs e)
     {
-        _app.Settings.Set("net.offlineOnly", JsonValue.Create(!_app.Settings.Current.Net.OfflineOnly)!);
+        _app.Settings.Set("net.offlineOnly", JsonValue.Create(!_app.Settings.Current.Net.OfflineOnly));
         Refresh();
     }
     private void OnSleep(object s, RoutedEventArgs e) => SleepOptions.Visibility = SleepOptions.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
