@@ -60,10 +60,10 @@ public sealed class HistoryRepo
         // Distinct tracks are counted by key with no 30 s limit, so this can exceed the plays
         // figure.
         var tracks = (int)_db.Scalar<long>("SELECT COUNT(DISTINCT key) FROM history WHERE started_at>=?", since);
-        var top = _db.Query("SELECT artist, SUM(played_ms) ms FROM history WHERE started_at>=? AND artist<>'' GROUP BY artist ORDER BY ms DESC LIMIT 10", r => new ArtistStat(r.GetString(0), r.GetLong(1)), since);
+        var topArtists = _db.Query("SELECT artist, SUM(played_ms) ms FROM history WHERE started_at>=? AND artist<>'' GROUP BY artist ORDER BY ms DESC LIMIT 10", r => new ArtistStat(r.GetString(0), r.GetLong(1)), since);
         // Grouped by key; the title and artist come from an arbitrary row of the group.
-        var topT = _db.Query("SELECT title, artist, COUNT(*) c FROM history WHERE started_at>=? AND played_ms>=30000 GROUP BY key ORDER BY c DESC LIMIT 10", r => new TrackStat(r.GetString(0), r.GetString(1), r.GetInt(2)), since);
-        return new Stats(total, plays, artists, tracks, top, topT);
+        var topTracks = _db.Query("SELECT title, artist, COUNT(*) c FROM history WHERE started_at>=? AND played_ms>=30000 GROUP BY key ORDER BY c DESC LIMIT 10", r => new TrackStat(r.GetString(0), r.GetString(1), r.GetInt(2)), since);
+        return new Stats(total, plays, artists, tracks, topArtists, topTracks);
     }
 
     public void Clear() => _db.Execute("DELETE FROM history");

@@ -66,7 +66,7 @@ public partial class InstallerWindow : Window
         if (_mode != Mode.Maintain || _installed == null) return;
 
         var there = _installed.ToString(3);
-        var cmp = rw(Installer.ThisVersion).CompareTo(rw(_installed));
+        var cmp = ThreePart(Installer.ThisVersion).CompareTo(ThreePart(_installed));
         MaintainSub.Text = cmp == 0 ? $"Установлена версия {there} — такая же, как в этом установщике."
             : cmp > 0 ? $"Установлена версия {there}, в этом установщике — {here}."
             : $"Установлена версия {there}, а в этом установщике старее — {here}.";
@@ -91,9 +91,9 @@ public partial class InstallerWindow : Window
     {
         _step = step;
         // True for both maintain and remove; both use the Maintain panel at step 0.
-        var mode = _mode != Mode.Install;
-        Welcome.Visibility = step == 0 && !mode ? Visibility.Visible : Visibility.Collapsed;
-        Maintain.Visibility = step == 0 && mode ? Visibility.Visible : Visibility.Collapsed;
+        var maintain = _mode != Mode.Install;
+        Welcome.Visibility = step == 0 && !maintain ? Visibility.Visible : Visibility.Collapsed;
+        Maintain.Visibility = step == 0 && maintain ? Visibility.Visible : Visibility.Collapsed;
         Installing.Visibility = step == 1 ? Visibility.Visible : Visibility.Collapsed;
         Done.Visibility = step == 2 ? Visibility.Visible : Visibility.Collapsed;
         Step2Text.Text = _removing ? "Удаление" : "Установка";
@@ -162,7 +162,7 @@ public partial class InstallerWindow : Window
         }
 
         ShowStep(1);
-        var bar = new Progress<(int pct, string doing)>(p =>
+        var progress = new Progress<(int pct, string doing)>(p =>
         {
             Doing.Text = p.doing;
             Pct.Text = p.pct + "%";
@@ -177,8 +177,8 @@ public partial class InstallerWindow : Window
 
         try
         {
-            if (_removing) await Installer.UninstallAsync(bar, WipeData.IsChecked == true);
-            else await Installer.InstallAsync(bar, _http);
+            if (_removing) await Installer.UninstallAsync(progress, WipeData.IsChecked == true);
+            else await Installer.InstallAsync(progress, _http);
             ShowStep(2);
         }
         catch (Exception ex)
@@ -199,5 +199,5 @@ public partial class InstallerWindow : Window
     /// <summary>
     /// An unset build component is -1; it is clamped to 0 so 2.1 and 2.1.0 compare equal.
     /// </summary>
-    internal static Version rw(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
+    internal static Version ThreePart(Version v) => new(v.Major, v.Minor, Math.Max(0, v.Build));
 }

@@ -224,9 +224,9 @@ public partial class MainWindow : Window
         // The full region is a fixed 30000x30000 square so it covers the UI view at any window
         // size; subtracting the YouTube Music rect leaves a hole the sibling view shows through.
         var full = Win32.CreateRectRgn(0, 0, 30000, 30000);
-        var hole2 = Win32.CreateRectRgn(x1, y1, x2, y2);
-        Win32.CombineRgn(full, full, hole2, Win32.RGN_DIFF);
-        Win32.DeleteObject(hole2);
+        var cut = Win32.CreateRectRgn(x1, y1, x2, y2);
+        Win32.CombineRgn(full, full, cut, Win32.RGN_DIFF);
+        Win32.DeleteObject(cut);
         // On success SetWindowRgn takes ownership of the region, so it is deleted here only when
         // the call fails.
         if (Win32.SetWindowRgn(h, full, true) == 0) Win32.DeleteObject(full);

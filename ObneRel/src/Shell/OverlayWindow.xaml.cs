@@ -245,7 +245,7 @@ public partial class OverlayWindow : Window
         if (m is null) return;
         // Over a fullscreen app the whole monitor is used; otherwise the work area, leaving the
         // taskbar clear.
-        var one = Win32.IsFullscreenAppActive(out _) ? m.Bounds : m.Work;
+        var area = Win32.IsFullscreenAppActive(out _) ? m.Bounds : m.Work;
 
         // Win32.Monitors reports physical pixels, and WPF sizes are in DIPs — on a
         // scaled display the two differ, which put the panel well off its corner.
@@ -255,10 +255,10 @@ public partial class OverlayWindow : Window
         var w = ActualWidth > 0 ? ActualWidth : 360;
         var h = ActualHeight > 0 ? ActualHeight : 100;
         var mg = S.Margin;
-        var wl = one.Left / dpi;
-        var wt = one.Top / dpi;
-        var wr = one.Right / dpi;
-        var wb = one.Bottom / dpi;
+        var wl = area.Left / dpi;
+        var wt = area.Top / dpi;
+        var wr = area.Right / dpi;
+        var wb = area.Bottom / dpi;
 
         // Corner codes read as top/bottom then left/right: "tl" is top-left; anything not ending
         // in 'l' goes right.

@@ -51,12 +51,12 @@
   }
 
   // The html5 player exposes an API on its element; every call is optional.
-  function papi(name) {
+  function playerMethod(name) {
     var p = q('player');
     return p && typeof p[name] === 'function' ? p[name].bind(p) : null;
   }
   function tryCall(name) {
-    var f = papi(name);
+    var f = playerMethod(name);
     if (!f) return undefined;
     try { return f.apply(null, [].slice.call(arguments, 1)); } catch (e) { return undefined; }
   }
@@ -84,8 +84,8 @@
 
   var video = null, buffering = false, lastPosAt = 0;
   var eng = null, engTried = false;
-  var VEV = ['play', 'pause', 'playing', 'waiting', 'stalled', 'canplay', 'seeking', 'seeked', 'ratechange',
-             'volumechange', 'durationchange', 'loadedmetadata', 'ended', 'emptied', 'timeupdate'];
+  var VIDEO_EVENTS = ['play', 'pause', 'playing', 'waiting', 'stalled', 'canplay', 'seeking', 'seeked', 'ratechange',
+                      'volumechange', 'durationchange', 'loadedmetadata', 'ended', 'emptied', 'timeupdate'];
 
   function engine() {
     if (eng || engTried) return eng;
@@ -111,11 +111,11 @@
   function findVideo() {
     var v = q('video');
     if (v === video) return;
-    if (video) VEV.forEach(function (t) { video.removeEventListener(t, onVideo); });
+    if (video) VIDEO_EVENTS.forEach(function (t) { video.removeEventListener(t, onVideo); });
     video = v;
     buffering = false;
     if (!v) return;
-    VEV.forEach(function (t) { v.addEventListener(t, onVideo); });
+    VIDEO_EVENTS.forEach(function (t) { v.addEventListener(t, onVideo); });
     var en = engine();
     if (en) try { en.attach(v); } catch (e) { log('attach', e); }
     soon();
@@ -398,7 +398,7 @@
     },
     vol: function (a) {
       var n = Math.max(0, Math.min(100, Math.round(Number(a) || 0)));
-      if (papi('setVolume')) tryCall('setVolume', n);
+      if (playerMethod('setVolume')) tryCall('setVolume', n);
       else needVideo().volume = n / 100;
       var sl = q('volumeSlider');
       if (sl && 'value' in sl) try { sl.value = n; } catch (e) { /* cosmetic only */ }
@@ -406,7 +406,7 @@
     },
     mute: function (a) {
       var on = a === undefined ? !muted() : !!a;
-      if (papi(on ? 'mute' : 'unMute')) tryCall(on ? 'mute' : 'unMute');
+      if (playerMethod(on ? 'mute' : 'unMute')) tryCall(on ? 'mute' : 'unMute');
       else needVideo().muted = on;
       return on;
     },
