@@ -72,7 +72,7 @@ public sealed class SingleInstance : IDisposable
 {
     private readonly Mutex _mutex;
     private readonly CancellationTokenSource _cts = new();
-    private static string PipeName => @"ROG.Music." + Environment.UserName;
+    private static string PipeName => "ROG.Music." + Environment.UserName;
     public event Action<string[]>? Activated;
 
     private SingleInstance(Mutex m) { _mutex = m; _ = ListenAsync(); }

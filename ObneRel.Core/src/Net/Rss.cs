@@ -84,7 +84,7 @@ public static class Rss
 		// Only these four zone abbreviations are mapped to offsets; others fail every format and
 		// yield null.
 		t = t.Replace(" GMT", " +0000").Replace(" UTC", " +0000").Replace(" EST", " -0500").Replace(" PST", " -0800");
-		string[] fmts = ["d MMM yyyy HH:mm:ss zzz", @"d MMM yyyy HH:mm zzz", "d MMM yyyy HH:mm:ss"];
+		string[] fmts = ["d MMM yyyy HH:mm:ss zzz", "d MMM yyyy HH:mm zzz", "d MMM yyyy HH:mm:ss"];
 		// The zzz specifier expects a colon in the offset, so the rewritten offsets are given one.
 		t = t.Replace("+0000", "+00:00").Replace("-0500", "-05:00").Replace("-0800", "-08:00");
 		foreach (string f in fmts)
